@@ -1,0 +1,96 @@
+/*
+ * Keeps one live Client per login id in static shared state. Adding an id that is already present
+ * disconnects the earlier client, records it in a close list and puts the new client in its place.
+ * RemoveDupleClient lets the close path tell a displaced client from one leaving normally.
+ * Initialize must run first, since it creates both collections.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Sockets;
+using NetworkLibrary;
+
+
+namespace NetworkLibrary.Server
+{
+    /*
+	 * 접속 ID 기준으로 한개의 ID에 대해서만 접속 유지
+	 * 이전에 접속하고 있던 사람은 접속 종료
+	 */
+    public class DupleChecker
+    {
+        private static Dictionary<string, Client> clientDic;
+        private static List<Client> closeClientList;
+
+        public static void Initialize()
+        {
+            Log.PrintLog("Duple Checker Initialized");
+
+            clientDic = new Dictionary<string, Client>();
+            closeClientList = new List<Client>();
+        }
+
+        public static void AddClient(string id, Client client)
+        {
+            // TryGetValue leaves pastClient null when the id is absent, which selects the plain
+            // Add branch below.
+            Client pastClient;
+            clientDic.TryGetValue(id, out pastClient);
+            if (pastClient != null)
+            {
+                pastClient.Disconnect();
+
+                lock (closeClientList)
+                {
+                    closeClientList.Add(pastClient);
+                }
+
+                lock (clientDic)
+                {
+                    clientDic[id] = client;
+                }
+            }
+            else
+            {
+                lock (clientDic)
+                {
+                    clientDic.Add(id, client);
+                }
+            }
+        }
+
+        public static void RemoveClient(string id)
+        {
+            // Null or empty ids return at once and leave the map unchanged.
+            if ((id == null)||(id == ""))
+            {
+                return;
+            }
+
+            if (clientDic.ContainsKey(id))
+            {
+                lock (clientDic)
+                {
+                    clientDic.Remove(id);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Answers true only once per displaced client, because the match is taken out of the list
+        /// as it is found.
+        /// </summary>
+        public static bool RemoveDupleClient(Client client)
+        {
+            if (closeClientList.Contains(client))
+            {
+                lock (closeClientList)
+                {
+                    closeClientList.Remove(client);
+                }
+                return true;
+            }
+            return false;
+        }
+    }
+}
