@@ -151,19 +151,6 @@ namespace NetworkLibrary
             m_packetSize = 0;
             m_receivedSize = 0;
 
-            try
-            {
-                m_socket.BeginReceive( packetSizeBuf, 0, 2, SocketFlags.None, Receive, packetSizeBuf );
-            }
-            catch( SocketException )
-            {
-                DisconnectedEvent();
-            }
-            catch( ObjectDisposedException )
-            {
-                DisconnectedEvent();
-            }
-
             if( m_bUseEncrypt )
             {
                 if( m_client == null || m_bIsConnector )
@@ -187,6 +174,19 @@ namespace NetworkLibrary
                         DisconnectedEvent();
                     }
                 }
+            }
+
+            try
+            {
+                m_socket.BeginReceive( packetSizeBuf, 0, 2, SocketFlags.None, Receive, packetSizeBuf );
+            }
+            catch( SocketException )
+            {
+                DisconnectedEvent();
+            }
+            catch( ObjectDisposedException )
+            {
+                DisconnectedEvent();
             }
         }
 
@@ -428,6 +428,7 @@ namespace NetworkLibrary
                                 if( !m_cryptoGraphy.Initialize( recvBuf ) )
                                 {
                                     Disconnect();
+                                    return;
                                 }
 
                                 byte[] encryptSize = new byte[2];

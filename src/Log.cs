@@ -53,7 +53,7 @@ namespace NetworkLibrary
         {
             string strPath = System.DateTime.Now.ToString() + ".log";
 
-            strPath = strPath.Replace( ':', '_' );
+            strPath = strPath.Replace( ':', '_' ).Replace( '/', '_' );
 
             m_file = new FileStream( strPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough );
             m_writer = new StreamWriter( m_file );

@@ -1,6 +1,6 @@
 /*
  * Keeps one live Client per login id in static shared state. Adding an id that is already present
- * disconnects the earlier client, records it in a close list and puts the new client in its place.
+ * records the earlier client in a close list, disconnects it and puts the new client in its place.
  * RemoveDupleClient lets the close path tell a displaced client from one leaving normally.
  * Initialize must run first, since it creates both collections.
  */
@@ -38,12 +38,12 @@ namespace NetworkLibrary.Server
             clientDic.TryGetValue(id, out pastClient);
             if (pastClient != null)
             {
-                pastClient.Disconnect();
-
                 lock (closeClientList)
                 {
                     closeClientList.Add(pastClient);
                 }
+
+                pastClient.Disconnect();
 
                 lock (clientDic)
                 {

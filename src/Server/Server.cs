@@ -113,8 +113,14 @@ namespace NetworkLibrary.Server
                 Log.PrintError("ObjectDisposedException Error (socket closed!!) : " + E.Message.ToString());
             }
             // This runs after success and after either caught exception, so each completed accept
-            // is replaced by a new pending one.
-            m_serverSocket.BeginAccept(new AsyncCallback(AcceptCallBack), m_serverSocket);
+            // is replaced by a new pending one, until Close has closed the socket.
+            try
+            {
+                m_serverSocket.BeginAccept(new AsyncCallback(AcceptCallBack), m_serverSocket);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
 
         //Client 생성하는 시점을 조절할수 있도록 분리

@@ -115,9 +115,9 @@ namespace NetworkLibrary.Server
 
             try
             {
-                // When the socket reports not connected, the method returns without starting
+                // Once Close has dropped the channel, the method returns without starting
                 // another read, which ends the loop.
-                if (udpClient.Client.Connected)
+                if (udpClient != null)
                 {
                     packetByte = udpClient.EndReceive(ar, ref ipEndPoint);
                     // An empty datagram is treated like a lost connection and also ends the loop.
