@@ -38,7 +38,7 @@ namespace NetworkLibrary
                 return m_sub;
             }
 
-            public virtual void Dispose()
+            public void Dispose()
             {
                 fields = null;
                 rawBuff = null;

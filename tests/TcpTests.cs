@@ -88,13 +88,16 @@ namespace NetworkLibrary.Tests
         public ManualResetEventSlim gone = new ManualResetEventSlim();
         public int disconnects;
 
-        public Peer( int port, bool useRawPacket = false, bool useEncrypt = true )
+        public Peer( int port, bool useRawPacket = false, bool useEncrypt = true, bool listen = true )
         {
             Socket socket = new Socket( AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp );
             socket.Connect( IPAddress.Loopback, port );
             conn = new Connection( socket, new TestPacket(), OnDisconnected, useRawPacket, useEncrypt, false );
             conn.SetInitializedCallBack( ready.Set );
-            conn.Listen();
+            if( listen )
+            {
+                conn.Listen();
+            }
         }
 
         private void OnDisconnected()
@@ -142,6 +145,23 @@ namespace NetworkLibrary.Tests
                     Assert.Equal( "re:m" + i, peer.Ask( "m" + i, i ) );
                 }
                 Assert.Equal( CryptoGraphy.KEYCOUNT + 2, client.received.Count );
+            }
+        }
+
+        [Fact]
+        public void HandshakeCanBeSentOutsideListen()
+        {
+            using( TestServer server = new TestServer( m_port ) )
+            {
+                Peer sync = new Peer( m_port, listen: false );
+                Assert.True( sync.conn.CryptoGraphyInitialize() );
+                sync.conn.PostRecv();
+                Assert.Equal( "re:sync", sync.Ready().Ask( "sync" ) );
+
+                Peer async = new Peer( m_port, listen: false );
+                async.conn.TestEncrypt();
+                async.conn.PostRecv();
+                Assert.Equal( "re:async", async.Ready().Ask( "async" ) );
             }
         }
 
