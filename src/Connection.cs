@@ -418,6 +418,10 @@ namespace NetworkLibrary
                                     return;
                                 }
                             }
+                            else
+                            {
+                                Disconnect();
+                            }
                         }
                         else
                         {
@@ -572,6 +576,11 @@ namespace NetworkLibrary
                 }
 
                 int nPacketSize = Util.ByteArrToShort( packetSize, 0 );
+                if( nPacketSize < 0 )
+                {
+                    DisconnectedEvent();
+                    return;
+                }
                 byte[] restPacket = new byte[nPacketSize];
 
                 receivedSize = 0;
@@ -664,6 +673,11 @@ namespace NetworkLibrary
                 return false;
             }
 
+            if( buffer == null || ( buffer.Length - 2 ) > short.MaxValue )
+            {
+                return false;
+            }
+
             if( bDispose )
             {
                 packet.Dispose();
@@ -726,6 +740,11 @@ namespace NetworkLibrary
                 return false;
             }
 
+            if( buffer == null || ( buffer.Length - 2 ) > short.MaxValue )
+            {
+                return false;
+            }
+
             packet.Dispose();
 
             return true;
@@ -751,7 +770,7 @@ namespace NetworkLibrary
                     {
                         raw = m_cryptoGraphy.Encrypt( raw );
 
-                        if( raw != null && raw.Length - 2 <= short.MaxValue )
+                        if( raw != null && raw.Length <= short.MaxValue )
                         {
                             byte[] packetSize = new byte[2];
                             Util.ShortToByteArr( (short)raw.Length, packetSize, 0 );
@@ -763,7 +782,7 @@ namespace NetworkLibrary
                 }
                 else
                 {
-                    if( ( raw.Length - 2 ) <= short.MaxValue )
+                    if( raw.Length <= short.MaxValue )
                     {
                         byte[] packetSize = new byte[2];
                         Util.ShortToByteArr( (short)raw.Length, packetSize, 0 );
@@ -781,6 +800,11 @@ namespace NetworkLibrary
             catch( ObjectDisposedException )
             {
                 DisconnectedEvent();
+                return false;
+            }
+
+            if( raw == null || raw.Length > short.MaxValue )
+            {
                 return false;
             }
 
@@ -822,11 +846,12 @@ namespace NetworkLibrary
                 return;
             }
 
+            bool bRaise = m_bAlive; // DisconnectedEvent may have raised it already
             m_bAlive = false;
 
             try
             {
-                m_socket.BeginDisconnect( false, DisconnectCallback, null );
+                m_socket.BeginDisconnect( false, DisconnectCallback, bRaise );
             }
             catch( NullReferenceException )
             {
@@ -838,7 +863,7 @@ namespace NetworkLibrary
 
         public void DisconnectCallback( IAsyncResult ar )
         {
-            if( m_disconnectedCallBack != null )
+            if( m_disconnectedCallBack != null && (bool)ar.AsyncState )
             {
                 m_disconnectedCallBack.Invoke();
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -355,6 +356,26 @@ namespace NetworkLibrary.Tests
                 DupleChecker.RemoveClient( "id" );
                 DupleChecker.AddClient( "id", first );
                 Assert.False( third.gone.Wait( 300 ) );
+
+                // the same id added from two threads at once: each client but the last is displaced once
+                Barrier barrier = new Barrier( 2 );
+                BlockingCollection< Client > added = new BlockingCollection< Client >();
+                ThreadStart add = () =>
+                {
+                    for( int i = 0; i < 100; i++ )
+                    {
+                        new Peer( m_port );
+                        Client client = server.NextClient();
+                        added.Add( client );
+                        barrier.SignalAndWait();
+                        DupleChecker.AddClient( "race", client );
+                    }
+                };
+                Thread other = new Thread( add );
+                other.Start();
+                add();
+                other.Join();
+                Assert.Equal( added.Count - 1, added.Count( client => DupleChecker.RemoveDupleClient( client ) ) );
             }
         }
     }

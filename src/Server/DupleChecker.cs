@@ -33,28 +33,31 @@ namespace NetworkLibrary.Server
         public static void AddClient(string id, Client client)
         {
             // TryGetValue leaves pastClient null when the id is absent, which selects the plain
-            // Add branch below.
-            Client pastClient;
-            clientDic.TryGetValue(id, out pastClient);
-            if (pastClient != null)
+            // Add branch below. The lookup and the write share one lock.
+            lock (clientDic)
             {
-                lock (closeClientList)
+                Client pastClient;
+                clientDic.TryGetValue(id, out pastClient);
+                if (pastClient != null)
                 {
-                    closeClientList.Add(pastClient);
-                }
+                    lock (closeClientList)
+                    {
+                        closeClientList.Add(pastClient);
+                    }
 
-                pastClient.Disconnect();
+                    pastClient.Disconnect();
 
-                lock (clientDic)
-                {
-                    clientDic[id] = client;
+                    lock (clientDic)
+                    {
+                        clientDic[id] = client;
+                    }
                 }
-            }
-            else
-            {
-                lock (clientDic)
+                else
                 {
-                    clientDic.Add(id, client);
+                    lock (clientDic)
+                    {
+                        clientDic.Add(id, client);
+                    }
                 }
             }
         }
@@ -67,9 +70,9 @@ namespace NetworkLibrary.Server
                 return;
             }
 
-            if (clientDic.ContainsKey(id))
+            lock (clientDic)
             {
-                lock (clientDic)
+                if (clientDic.ContainsKey(id))
                 {
                     clientDic.Remove(id);
                 }
@@ -82,13 +85,13 @@ namespace NetworkLibrary.Server
         /// </summary>
         public static bool RemoveDupleClient(Client client)
         {
-            if (closeClientList.Contains(client))
+            lock (closeClientList)
             {
-                lock (closeClientList)
+                if (closeClientList.Contains(client))
                 {
                     closeClientList.Remove(client);
+                    return true;
                 }
-                return true;
             }
             return false;
         }

@@ -2,8 +2,9 @@
  * Opens a TCP listener on the given IPv4 address and port at construction and accepts clients
  * asynchronously. AcceptClient starts the accept loop. Each completion in AcceptCallBack wraps the
  * new socket through the overridable InstantiateClient and then posts another accept. Close begins
- * an asynchronous disconnect whose callback closes the listening socket. OnInitialized, Update and
- * ExitApplication are empty hooks for subclasses.
+ * an asynchronous disconnect whose callback closes the listening socket, or closes it at once when
+ * the disconnect is refused. OnInitialized, Update and ExitApplication are empty hooks for
+ * subclasses.
  */
 using System;
 using System.IO;
@@ -61,6 +62,10 @@ namespace NetworkLibrary.Server
             catch (ObjectDisposedException)
             {
             }
+            catch (SocketException)
+            {//a listening socket may refuse to disconnect, close it here
+                m_serverSocket.Close();
+            }
         }
 
         public void DisconnectCallback(IAsyncResult ar)
@@ -98,10 +103,11 @@ namespace NetworkLibrary.Server
 
                 Client client = InstantiateClient(clientSocket);
                 // A null Client means InstantiateClient declined the socket, so the socket is
-                // disconnected rather than kept.
+                // disconnected and closed rather than kept.
                 if (client == null)
                 {//Max Connection, disconnect
                     clientSocket.Disconnect(false);
+                    clientSocket.Close();
                 }
             }
             catch (SocketException E)

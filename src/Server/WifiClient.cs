@@ -192,8 +192,8 @@ namespace NetworkLibrary.Server
                     {
                         if ((clientData.ipEndPoint.Address.ToString() == ip) && (clientData.ipEndPoint.Port == port))
                         {
-                            // Only the first matching entry is taken out, and it is not closed
-                            // here.
+                            // Only the first matching entry is closed and taken out.
+                            clientData.Close();
                             m_lstwdConnection.RemoveAt(i);
                             i--;
                             break;

@@ -182,8 +182,18 @@ namespace NetworkLibrary.Server
             }
 
             // The next read starts even when conversion gave null, so an unparseable datagram is
-            // dropped rather than stopping the loop.
-            udpClient.BeginReceive(Receive, packetByte);
+            // dropped rather than stopping the loop. A Close meanwhile ends it.
+            try
+            {
+                udpClient.BeginReceive(Receive, packetByte);
+            }
+            catch (NullReferenceException)
+            {
+            }
+            catch (ObjectDisposedException)
+            {
+                DisconnectedEvent();
+            }
         }
 
         /// <summary>
@@ -215,8 +225,7 @@ namespace NetworkLibrary.Server
 
             byte[] convertedBytePacket = PacketUtil.ConvertToRawByteBuff(packet);
             // Only buffers up to 32769 bytes are sent: 32769 minus 2 gives 32767 and passes, while
-            // 32770 does not. An oversized packet is skipped silently, and the method still
-            // returns true and disposes it.
+            // 32770 does not. An oversized packet is not sent, and the method returns false.
             try
             {
                 //UDP 최대 패킷 사이즈 체크 PacketHeaderSize를 더하니까 32767넘어감 ㅡㅡ;;
@@ -235,6 +244,11 @@ namespace NetworkLibrary.Server
             catch (ObjectDisposedException e)
             {
                 DisconnectedEvent();
+                return false;
+            }
+
+            if ((convertedBytePacket.Length - 2) > 32767)
+            {
                 return false;
             }
 
