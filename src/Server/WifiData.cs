@@ -229,7 +229,7 @@ namespace NetworkLibrary.Server
             try
             {
                 //UDP 최대 패킷 사이즈 체크 PacketHeaderSize를 더하니까 32767넘어감 ㅡㅡ;;
-                if ((convertedBytePacket.Length - 2) <= 32767)
+                if ((convertedBytePacket.Length - 2) <= short.MaxValue)
                 {
                     // No completion callback is given, so only errors thrown while starting the
                     // send reach the catch blocks.
@@ -247,7 +247,7 @@ namespace NetworkLibrary.Server
                 return false;
             }
 
-            if ((convertedBytePacket.Length - 2) > 32767)
+            if ((convertedBytePacket.Length - 2) > short.MaxValue)
             {
                 return false;
             }
@@ -275,7 +275,7 @@ namespace NetworkLibrary.Server
             try
             {
                 //UDP 최대 패킷 사이즈 체크 PacketHeaderSize를 더하니까 32767넘어감 ㅡㅡ;;
-                if ((convertedBytePacket.Length - 2) <= 32767)
+                if ((convertedBytePacket.Length - 2) <= short.MaxValue)
                 {
                     udpClient.BeginSend(convertedBytePacket, convertedBytePacket.Length, ip,port,null, null);
                 }
