@@ -142,7 +142,6 @@ namespace NetworkLibrary
             byte[] ret = encryptor.TransformFinalBlock( key.ToArray(), 0, key.Count );
 
             encryptor.Dispose();
-            encryptor = null;
 
             return ret;
         }
@@ -201,7 +200,6 @@ namespace NetworkLibrary
                 ICryptoTransform encryptor = m_rijndael[m_seedSnd % KEYCOUNT].CreateEncryptor();
                 spacket = encryptor.TransformFinalBlock( spacket, 0, spacket.Length );
                 encryptor.Dispose();
-                encryptor = null;
             }
             catch( CryptographicException )
             {
@@ -232,7 +230,6 @@ namespace NetworkLibrary
                 ICryptoTransform encryptor = m_rijndael[m_seedSnd % KEYCOUNT].CreateEncryptor();
                 spacket = encryptor.TransformFinalBlock( spacket, offset, spacket.Length - offset );
                 encryptor.Dispose();
-                encryptor = null;
             }
             catch( CryptographicException )
             {
@@ -268,7 +265,6 @@ namespace NetworkLibrary
                 ICryptoTransform decryptor = m_rijndael[m_seedRcv % KEYCOUNT].CreateDecryptor();
                 spacket = decryptor.TransformFinalBlock( spacket, 0, spacket.Length );
                 decryptor.Dispose();
-                decryptor = null;
             }
             catch( CryptographicException )
             {

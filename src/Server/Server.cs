@@ -112,11 +112,11 @@ namespace NetworkLibrary.Server
             }
             catch (SocketException E)
             {
-                Log.PrintError("SocketException Error : " + E.Message.ToString());
+                Log.PrintError("SocketException Error : " + E.Message);
             }
             catch (ObjectDisposedException E)
             {
-                Log.PrintError("ObjectDisposedException Error (socket closed!!) : " + E.Message.ToString());
+                Log.PrintError("ObjectDisposedException Error (socket closed!!) : " + E.Message);
             }
             // This runs after success and after either caught exception, so each completed accept
             // is replaced by a new pending one, until Close has closed the socket.

@@ -195,7 +195,6 @@ namespace NetworkLibrary.Server
                             // Only the first matching entry is closed and taken out.
                             clientData.Close();
                             m_lstwdConnection.RemoveAt(i);
-                            i--;
                             break;
                         }
                     }

@@ -83,10 +83,7 @@ namespace NetworkLibrary.Server
                 udpClient.Close();
                 udpClient = null;
             }
-            if(ipEndPoint != null)
-            {
-                ipEndPoint = null;
-            }
+            ipEndPoint = null;
         }
 
         public void Listen()
