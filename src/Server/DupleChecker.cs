@@ -47,17 +47,11 @@ namespace NetworkLibrary.Server
 
                     pastClient.Disconnect();
 
-                    lock (clientDic)
-                    {
-                        clientDic[id] = client;
-                    }
+                    clientDic[id] = client;
                 }
                 else
                 {
-                    lock (clientDic)
-                    {
-                        clientDic.Add(id, client);
-                    }
+                    clientDic.Add(id, client);
                 }
             }
         }

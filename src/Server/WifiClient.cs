@@ -241,19 +241,14 @@ namespace NetworkLibrary.Server
             {
                 WifiData data = null;
 
-                // Monitor locks are re-entrant, so taking the same lock again on this thread does
-                // not block.
-                lock (m_lstwdConnection)
+                for (int i = 0; i < m_lstwdConnection.Count; i++)
                 {
-                    for (int i = 0; i < m_lstwdConnection.Count; i++)
+                    data = m_lstwdConnection[i];
+                    if (data != null)
                     {
-                        data = m_lstwdConnection[i];
-                        if (data != null)
-                        {
-                            // Passing false keeps the packet undisposed across peers. It is
-                            // disposed once after the loop, even when the list is empty.
-                            data.SendPacket(packet, false);
-                        }
+                        // Passing false keeps the packet undisposed across peers. It is
+                        // disposed once after the loop, even when the list is empty.
+                        data.SendPacket(packet, false);
                     }
                 }
                 packet.Dispose();
