@@ -94,11 +94,11 @@ namespace NetworkLibrary.Server
         
         public virtual void AcceptCallBack(IAsyncResult ar)
         {
-            Socket si = (Socket)ar.AsyncState;
+            Socket serverSocket = (Socket)ar.AsyncState;
 
             try
             {
-                Socket clientSocket = si.EndAccept(ar);
+                Socket clientSocket = serverSocket.EndAccept(ar);
                 clientSocket.Blocking = m_bBlocking;
 
                 Client client = InstantiateClient(clientSocket);
